@@ -128,7 +128,7 @@ namespace VALRELIO.Services.FileService.UserFiles
                 {
                     url += "?";
                 }
-                url += "ufuResult=fail&ufuError="+errorMsg;
+                url += "ufuResult=fail&ufuError="+HttpUtility.UrlEncode(errorMsg);
 
                 context.Response.Redirect(url);
             }

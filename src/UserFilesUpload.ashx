@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" CodeBehind="UserFilesUpload.ashx.cs" Class="VALRELIO.Services.FileService.UserFiles.UserFilesUpload" %>
