@@ -81,7 +81,7 @@ namespace VALRELIO.Services.FileService.UserFiles
                     }
                     else
                     {
-                        context.Response.Write("上传成功，已存储为："+diskFilename);
+                        context.Response.Write("上传成功，已存储为："+HttpUtility.HtmlEncode(diskFilename));
                     }
                 }
                 else
@@ -134,13 +134,14 @@ namespace VALRELIO.Services.FileService.UserFiles
             }
             else
             {
-                context.Response.Write(errorMsg);
+                context.Response.Write(HttpUtility.HtmlEncode(errorMsg));
             }
 
         }
 
         private bool SavePostedFile(HttpContext context,string destDir,string destFilename,ref string diskFilename,ref Exception ex)
         {
+            FileStream fs = null;
             try
             {
                 HttpPostedFile uploadedFile = context.Request.Files[0];
@@ -156,7 +157,6 @@ namespace VALRELIO.Services.FileService.UserFiles
                 }
 
 
-                FileStream fs = null;
                 if (File.Exists(filename))
                 {
                     fs = new FileStream(filename, FileMode.Truncate, FileAccess.Write, FileShare.None);
@@ -180,6 +180,13 @@ namespace VALRELIO.Services.FileService.UserFiles
             catch (Exception ex1)            {
                 ex = ex1;
                 return false;
+            }
+            finally
+            {
+                if (fs != null)
+                {
+                    fs.Close();
+                }
             }
 
         }

@@ -137,6 +137,8 @@ namespace VALRELIO.Services.FileService.UserFiles.Tests
             string wrongKey = Guid.NewGuid().ToString();
             Assert.Equal("上传授权码不合法：" + wrongKey, Text(Upload("once.txt", wrongKey, new byte[] { 2 })));
             Assert.Equal("{result:\"fail\",error:\"上传授权码不合法：" + wrongKey + "\"}", Get("cmd=queryUplaodResult&key=" + wrongKey));
+            // the message is HTML: the key in it is encoded, not taken as markup
+            Assert.Equal("上传授权码不合法：a&amp;lt;b", Text(Upload("once.txt", "a&lt;b", new byte[] { 2 })));
 
             Assert.Equal("{result:\"canceled\",error:\"\"}", Get("cmd=queryUplaodResult&key=" + KeyFor("never.txt")));
         }
