@@ -173,8 +173,7 @@ namespace VALRELIO.Services.FileService.UserFiles
 
             if (MemoryCache.Default.Contains(cacheKey))
             {
-                UploadResult uploadResult = (UploadResult)MemoryCache.Default.Get(cacheKey);
-                return uploadResult;
+                return (UploadResult)MemoryCache.Default.Get(cacheKey);
             }
             else
             {

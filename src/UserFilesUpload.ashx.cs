@@ -119,18 +119,17 @@ namespace VALRELIO.Services.FileService.UserFiles
             {
 
 
-                string url = failUrl;
-                if (url.IndexOf("?") > 0)
+                if (failUrl.IndexOf("?") > 0)
                 {
-                    url += "&";
+                    failUrl += "&";
                 }
                 else
                 {
-                    url += "?";
+                    failUrl += "?";
                 }
-                url += "ufuResult=fail&ufuError="+HttpUtility.UrlEncode(errorMsg);
+                failUrl += "ufuResult=fail&ufuError="+HttpUtility.UrlEncode(errorMsg);
 
-                context.Response.Redirect(url);
+                context.Response.Redirect(failUrl);
             }
             else
             {
